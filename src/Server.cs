@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+
+namespace ValnoRo
+{
+	/// <summary>
+	/// Licence server entry; both fields start null.
+	/// </summary>
+	public class Server
+	{
+		public string Name;
+		public string Ip;
+	}
+}
