@@ -154,6 +154,16 @@ namespace ValnoRo
 			m_OpenLicense = null;
 		}
 
+		private Hasp AttemptSessionEstablishment()
+		{
+			Hasp license = new Hasp(HaspFeature.FromFeature((int)m_HaspFeature));
+			if (HaspStatus.StatusOk == license.Login(VendorCode.DecryptFilter(vendorCodeString), m_Scope))
+				return license;
+
+			license.Dispose();
+			return null;
+		}
+
 		private String FormatScopeToHaspId(String haspId)
 		{
 
@@ -917,6 +927,21 @@ namespace ValnoRo
 			}
 
 			return default(TimeSpan);
+		}
+
+		public DateTime ParseDateAttribute(XElement feature, String attributeName)
+		{
+			XAttribute attr = feature.Attribute(attributeName);
+
+			if (null != attr)
+			{
+				if (Int64.TryParse(attr.Value, out long seconds))
+				{
+					return DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime;
+				}
+			}
+
+			return default(DateTime);
 		}
 		private int CachingTimeSpan = 2;
 		private int ROMemorySize = 18;

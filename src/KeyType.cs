@@ -1,0 +1,12 @@
+namespace ValnoRo
+{
+	/// <summary>
+	/// Kind of the key a session is bound to.
+	/// </summary>
+	public enum KeyType
+	{
+		NoKey,
+		HaspHlKey,
+		HaspSlKey
+	}
+}
