@@ -1115,7 +1115,7 @@ namespace ValnoRo
 		#endregion
 
 
-        #region [ Public methods to keep DLL portability up ], Number 2
+        #region [ Public methods to keep DLL portability up ]
 
 		public string GetSessionInfo()
 		{
