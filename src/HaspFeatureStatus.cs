@@ -565,7 +565,7 @@ namespace ValnoRo
 			throw new ApplicationException("Can't parse memory schema");
 		}
 
-		internal static String GetRecipentInfo()
+		internal static String GetRecipientInfo()
 		{
 			String recipientInfo = null;
 
@@ -595,7 +595,7 @@ namespace ValnoRo
 
 		internal static unsafe String GetHostFingerprint(long* crc)
 		{
-			XElement infoResult = XElement.Parse(GetRecipentInfo());
+			XElement infoResult = XElement.Parse(GetRecipientInfo());
 			if (infoResult != null)
 			{
 				XElement licenseManagerResult = infoResult.Element("license_manager");
@@ -1089,7 +1089,7 @@ namespace ValnoRo
 
 			String scope = FormatDetachScope();
 
-			String myInfo = HaspFeatureStatus.GetRecipentInfo();
+			String myInfo = HaspFeatureStatus.GetRecipientInfo();
 
 			detachLicense = null;
 			HaspStatus stat = Hasp.Detach(detachAction, scope, VendorCode.DecryptFilter(vendorCodeString), myInfo, ref detachLicense);
