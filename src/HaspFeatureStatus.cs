@@ -177,12 +177,8 @@ namespace ValnoRo
 
 		private XElement GetHaspInfo(String format)
 		{
-			String Info = null;
-
 			if (null != m_OpenLicense)
 			{
-				String fullFormat;
-
 				String localFormat =
 						"<haspformat root=\"haspscope\">" +
 						"    <hasp>" +
@@ -190,11 +186,11 @@ namespace ValnoRo
 						"    </hasp>" +
 						"</haspformat>";
 
-				fullFormat = GetHaspSessionInfo(localFormat).ToString();
+				String fullFormat = GetHaspSessionInfo(localFormat).ToString();
 
-				Info = string.Empty;
-				if (HaspStatus.StatusOk == Hasp.GetInfo(fullFormat, format, VendorCode.DecryptFilter(vendorCodeString), ref Info))
-					return XElement.Parse(Info);
+				String info = string.Empty;
+				if (HaspStatus.StatusOk == Hasp.GetInfo(fullFormat, format, VendorCode.DecryptFilter(vendorCodeString), ref info))
+					return XElement.Parse(info);
 			}
 
 			return null;
@@ -203,12 +199,10 @@ namespace ValnoRo
 
 		private XElement GetHaspSessionInfo(String format)
 		{
-			String result = null;
-
 			if (null == m_OpenLicense)
 				throw new InvalidOperationException("Session not open");
 
-			result = string.Empty;
+			String result = string.Empty;
 			HaspStatus stat = m_OpenLicense.GetSessionInfo(format, ref result);
 			if (HaspStatus.StatusOk != stat)
 				throw new ApplicationException(stat.ToString() + ":" + "GetHaspSessionInfo");
@@ -534,15 +528,13 @@ namespace ValnoRo
 
 		internal string GetUpdateC2V()
 		{
-			String msgResult = null;
-
 			Hasp lic = m_OpenLicense;
 			if (null == lic)
 				throw new InvalidOperationException("Session not open");
 
 			string format = "<haspformat format=\"updateinfo\"/>";
 
-			msgResult = null;
+			String msgResult = null;
 			HaspStatus stat = lic.GetSessionInfo(format, ref msgResult);
 			if (HaspStatus.StatusOk != stat)
 				throw new ApplicationException(stat.ToString() + ":" + "GetHaspSessionInfo");
@@ -567,8 +559,6 @@ namespace ValnoRo
 
 		internal static String GetRecipientInfo()
 		{
-			String recipientInfo = null;
-
 			string format =
 				"<haspformat root=\"location\">" +
 				"  <license_manager>" +
@@ -585,7 +575,7 @@ namespace ValnoRo
 				"  <license_manager hostname=\"localhost\" />" +
 				"</haspscope>";
 
-			recipientInfo = null;
+			String recipientInfo = null;
 			HaspStatus stat = Hasp.GetInfo(scope, format, VendorCode.DecryptFilter(vendorCodeString), ref recipientInfo);
 			if (HaspStatus.StatusOk != stat)
 				throw new ApplicationException(stat.ToString() + ":" + String.Empty);
@@ -733,8 +723,7 @@ namespace ValnoRo
 			if (BoundKeyType() != KeyType.HaspHlKey)
 				throw new InvalidOperationException();
 
-			ROMemoryBuffer memory;
-			memory = GetReadOnlyMemory();
+			ROMemoryBuffer memory = GetReadOnlyMemory();
 			int schemaMajor = memory.SchemaMajor;
 			if (schemaMajor <= 1) // schema version 1, address knowledge good
 				if (memory.SchemaMinor >= 2)
@@ -760,12 +749,10 @@ namespace ValnoRo
 			if (BoundKeyType() != KeyType.HaspHlKey)
 				throw new InvalidOperationException();
 
-			HaspFile file = null;
-			ROMemoryBuffer memory;
-			memory = GetReadOnlyMemory();
+			ROMemoryBuffer memory = GetReadOnlyMemory();
 			if (memory.SchemaMajor <= 1 && memory.SchemaMinor >= 2) // schema version 1, address knowledge good
 			{
-				using (file = new HaspFile(m_OpenLicense.GetFile(HaspFileId.ReadWrite)))
+				using (HaspFile file = new HaspFile(m_OpenLicense.GetFile(HaspFileId.ReadWrite)))
 				{
 					byte[] realBuf = new byte[16];
 					file.FilePos = ProductFamilySettings.GetRWOffset() + 9;
@@ -787,13 +774,12 @@ namespace ValnoRo
 			if (BoundKeyType() != KeyType.HaspHlKey)
 				throw new InvalidOperationException();
 
-			HaspFile file = null;
 			HaspStatus stat;
 
 			ROMemoryBuffer memory = GetReadOnlyMemory();
 			if (memory.SchemaMajor <= 1 && memory.SchemaMinor >= 2) // schema version 1, address knowledge good
 			{
-				using (file = new HaspFile(m_OpenLicense.GetFile(HaspFileId.ReadWrite)))
+				using (HaspFile file = new HaspFile(m_OpenLicense.GetFile(HaspFileId.ReadWrite)))
 				{
 					file.FilePos = ProductFamilySettings.GetRWOffset() + 8;
 					stat = file.Write((byte)guidType);
@@ -1018,8 +1004,6 @@ namespace ValnoRo
 
 		private String ScopeToThisKey()
 		{
-			String scopeInfo = null;
-
 			if (null == m_OpenLicense)
 				throw new InvalidOperationException("Session not open");
 
@@ -1032,7 +1016,7 @@ namespace ValnoRo
             "</hasp>"+
             "</haspformat>";
 
-			scopeInfo = string.Empty;
+			String scopeInfo = string.Empty;
 			HaspStatus stat = m_OpenLicense.GetSessionInfo(format, ref scopeInfo);
 			if (HaspStatus.StatusOk != stat)
 				throw new ApplicationException(stat.ToString() + ":" + "ScopeToThisKey");
@@ -1079,8 +1063,6 @@ namespace ValnoRo
 
 		private DetachResult DetachProductHelper(String detachAction)
 		{
-			String detachLicense = null;
-
 			if (null == m_OpenLicense)
 				throw new InvalidOperationException("Session not open");
 
@@ -1091,7 +1073,7 @@ namespace ValnoRo
 
 			String myInfo = HaspFeatureStatus.GetRecipientInfo();
 
-			detachLicense = null;
+			String detachLicense = null;
 			HaspStatus stat = Hasp.Detach(detachAction, scope, VendorCode.DecryptFilter(vendorCodeString), myInfo, ref detachLicense);
 			if (HaspStatus.AccessDenied == stat)
 				return DetachResult.AlreadyDetached;
@@ -1119,12 +1101,10 @@ namespace ValnoRo
 
 		public string GetSessionInfo()
 		{
-			String results = null;
-
 			if (null == m_OpenLicense)
 				return string.Empty;
 
-			results = string.Empty;
+			String results = string.Empty;
 			HaspStatus stat = m_OpenLicense.GetSessionInfo(Hasp.SessionInfo, ref results);
 			if (HaspStatus.StatusOk != stat)
 				throw new ApplicationException(stat.ToString() + ":" + "GetHaspSessionInfo");
