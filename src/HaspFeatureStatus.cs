@@ -2,7 +2,6 @@
 	using System.Collections.Generic;
 	using System.Text;
 	using Aladdin.HASP;
-	using System.Xml;
 	using System.Xml.Linq;
 	using System.Net;
 
