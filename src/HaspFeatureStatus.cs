@@ -124,11 +124,11 @@ namespace ValnoRo
 
 			m_HaspFeature = (HaspSRMFeatureId)program;
 
-			Hasp mF = AttemptSessionEstablishment();
-			m_OpenLicense = mF;
+			Hasp license = AttemptSessionEstablishment();
+			m_OpenLicense = license;
 
 			// Once a session is open, m_Scope is narrowed to the key that was actually selected
-			if (null != mF)
+			if (null != license)
 				m_Scope = ScopeToThisKey();
 
 			m_LastKeyPresenceCheck = DateTime.Now;
@@ -398,11 +398,11 @@ namespace ValnoRo
 		{
 			if (disposing)
 			{
-				Hasp mF = m_OpenLicense;
-				if (null != mF)
+				Hasp license = m_OpenLicense;
+				if (null != license)
 				{
 					// Closes the session that was opened to verify the features
-					mF.Logout();
+					license.Logout();
 					m_OpenLicense = null;
 				}
 			}
@@ -845,10 +845,10 @@ namespace ValnoRo
 
 		public KeyType BoundKeyType()
 		{
-			foreach (XElement KeyCaps in GetHaspSessionInfo(Hasp.KeyInfo).Descendants("keycaps"))
-				foreach (XElement KeyCap in KeyCaps.Elements()) 
+			foreach (XElement keyCaps in GetHaspSessionInfo(Hasp.KeyInfo).Descendants("keycaps"))
+				foreach (XElement keyCap in keyCaps.Elements()) 
 				{
-					String kcName = KeyCap.Name.ToString();
+					String kcName = keyCap.Name.ToString();
 					if (kcName == "haspsl")
 						return KeyType.HaspSlKey;
 					else if (kcName == "hasphl")
