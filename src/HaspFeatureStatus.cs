@@ -732,9 +732,9 @@ namespace ValnoRo
 					int hwLock = buf[8];
 					switch (hwLock)
 					{
-						case 0:
-						case 1:
-						case 2:
+						case (int)HardwareLockType.None:
+						case (int)HardwareLockType.Machine:
+						case (int)HardwareLockType.Network:
 							return (HardwareLockType)hwLock;
 						default:
 							return HardwareLockType.Invalid;
